@@ -1,0 +1,6 @@
+namespace Telvenor.Helper;
+
+public class ReturnVal
+{
+    public long Id { get; set; }
+}
