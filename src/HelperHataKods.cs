@@ -21,6 +21,9 @@ public class HelperHataKods : TelvenorHataKod
     public const int CacheNotReady = 3004;
 
     [ExceptionInfo(HttpStatusCode.NotAcceptable)]
+    public const int FarklıModullerdenSecim = 3005;
+
+    [ExceptionInfo(HttpStatusCode.NotAcceptable)]
     public const int UseGraylogHostParameter = 3006;
 
     [ExceptionInfo(HttpStatusCode.NotAcceptable)]
@@ -46,5 +49,8 @@ public class HelperHataKods : TelvenorHataKod
 
     [ExceptionInfo(HttpStatusCode.Unauthorized)]
     public const int OkumaYetkinizYok = 3014;
+
+    [ExceptionInfo(HttpStatusCode.NotAcceptable)]
+    public const int ValueParamTypeFarkli = 3015;
 
 }

@@ -1,4 +1,4 @@
-using Telvenor.Helper.ConfigurationHelpers;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.Data.SqlClient;
 using System.IdentityModel.Tokens.Jwt;

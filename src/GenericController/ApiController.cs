@@ -106,7 +106,7 @@ namespace Telvenor.Helper.GenericController
                 conSuf = await NoSqlService.GetString(key);
                 if (string.IsNullOrEmpty(conSuf))
                 {
-                    await NoSqlService.SetString(key, "Data Source=sqlserver.example;Initial Catalog=GalbeLor");
+                    await NoSqlService.SetString(key, "Data Source=sqlserver.example;Initial Catalog=GalbeLor", null);
                     throw new TelvenorException<HelperHataKods>(3008);
                 }
                 var connectionString=conSuf+(configuration["Telvenor.Data:DbSecurity"] ??

@@ -76,7 +76,7 @@ namespace Telvenor.Helper.Services.Options
                 string key = $"{modul}:{item.IsletmeId}:{item.FirmaId}:{item.SubeId}";
                 Collection<OptionsModel> collection = new Collection<OptionsModel>(optionsModels.Where(w => w.IsletmeId == item.IsletmeId && w.FirmaId == item.FirmaId && w.SubeId == item.SubeId).ToList());
                 TOptionCoreBase ritem = (await collection.ToOptionCoreBase<TOptionCoreBase>()).FirstOrDefault();
-                await noSqlService.Set<TOptionCoreBase>(key, ritem, store: "main");
+                await noSqlService.Set<TOptionCoreBase>(key, ritem, null, "main");
             }
         }
     }
