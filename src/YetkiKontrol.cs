@@ -120,12 +120,12 @@ public class YetkiRequirementFilter : IAuthorizationFilter
 
                     foreach (var kullaniciGrupId in list1.Select(x => x.GrupId).ToList()) kullaniciGrupIdler.Add(kullaniciGrupId);
                     var list = tsqlContext.Listele<NavigationYetki>(new
-                    { MenuId = menu.Id }, identity, true).Result
+                    { NavigationId = menu.NavigationId }, identity, true).Result
                     .Where(x => kullaniciGrupIdler.Contains(x.KulGrupId) || x.KullaniciId == identity.UserId).
                     ToList();
 
                     yetkiler = tsqlContext.Listele<NavigationYetki>(new
-                    { MenuId = menu.Id }, identity, true).Result
+                    { NavigationId = menu.NavigationId }, identity, true).Result
                     .Where(x => kullaniciGrupIdler.Contains(x.KulGrupId) || x.KullaniciId == identity.UserId)
                     .FirstOrDefault();
 

@@ -88,7 +88,7 @@ namespace Telvenor.Helper.DbDiff
                     var col = new TelvenorColumn
                     {
                         Name = pinfo.Name,
-                        PropType = pinfo.PropertyType.Name,
+                        PropType = (Nullable.GetUnderlyingType(pinfo.PropertyType) ?? pinfo.PropertyType).Name,
                         Required = requiredAttrs.Any(),
                         StringLength = stringLengthAttr.Any()?((StringLengthAttribute)stringLengthAttr.First()).MaximumLength:0,
                         Key= keyAttr.Any(),                       
@@ -164,9 +164,8 @@ namespace Telvenor.Helper.DbDiff
                 var foreginKeyColumnList = string.Join("", item.Columns.Where(w => !string.IsNullOrEmpty(w.ForeignKey)).Select(s => $"ALTER TABLE [dbo].[{item.TableName}]  WITH CHECK ADD  CONSTRAINT [FK_{item.TableName}_{s.ForeignKey}] FOREIGN KEY([{s.Name}])\nREFERENCES [dbo].[{s.ForeignKey}] ([Id])\n\nALTER TABLE [dbo].[{item.TableName}] CHECK CONSTRAINT [FK_{item.TableName}_{s.ForeignKey}]\n"));
 
 
-                // Apart from the ModelCoreBase audit columns and the Adi, VergiKimlikNo and
-                // IsletmeUrlOnEk columns written into the text, the collected model columns do not
-                // appear in this create script.
+                // The ModelCoreBase audit columns (or the ModelBase Id) come first, then the
+                // model's own columns.
                 var createTableSql = $@"
             SET ANSI_NULLS ON
 
@@ -182,10 +181,8 @@ CREATE TABLE [dbo].[{item.TableName}](
 	"\n	[DegistirenId] [bigint] NULL,"+
 	"\n	[Guid] [uniqueidentifier] NOT NULL,"+
 	"\n	[Aktif] [bit] NOT NULL,"+
-	"\n	[Onaylandi] [bit] NOT NULL,":"")}
-	[Adi] [nvarchar](250) NOT NULL,
-	[VergiKimlikNo] [nvarchar](250) NOT NULL,
-	[IsletmeUrlOnEk] [nvarchar](50) NOT NULL
+	"\n	[Onaylandi] [bit] NOT NULL,":"")}{(item.IsModelBase?"[Id] [bigint] IDENTITY(1,1) NOT NULL,":"")}
+	{string.Join(",\n	", item.Columns.Select(s => $"[{s.Name}] {LocalToSqlProp(s.PropType, s.StringLength)} {(s.Required ? "NOT NULL" : "NULL")}"))}
 ) ON [PRIMARY]
 
 ALTER TABLE [dbo].[{item.TableName}] ADD  CONSTRAINT [PK_{item.TableName}] PRIMARY KEY CLUSTERED 
@@ -254,12 +251,10 @@ ALTER TABLE [dbo].[{item.TableName}] ADD  CONSTRAINT [DF_{item.TableName}_Onayla
 
             foreach (var table in typelist)
             {
-               
-                // Outside the try: one failing model ends the whole loop and discards the results
-                // collected so far.
-                var diff = await this.DbDiff(table);
                 try
                 {
+                    // Inside the try: a failing model gets its own "Hata" line and the run goes on.
+                    var diff = await this.DbDiff(table);
                     if (!string.IsNullOrEmpty(diff))
                     {
                         var v = await dbContext.ExecuteAsync(diff);
@@ -325,8 +320,8 @@ WHERE TABLE_NAME = @tableName", new { tableName })).ToList();
 
         /// <summary>
         /// Any type not listed, string included, becomes varchar; e.g. length 50 gives varchar(50),
-        /// length 0 gives varchar(MAX). Type names come from Type.Name, so "Int32" and "Int64"
-        /// match here while "long" and "bool" do not.
+        /// length 0 gives varchar(MAX). GetTable gives Type.Name (of the underlying type for a
+        /// nullable), such as "Int64" and "Boolean"; the C# keywords are kept for other callers.
         /// </summary>
         public static string LocalToSqlProp(string propType,int stringLength)
         {
@@ -347,6 +342,13 @@ WHERE TABLE_NAME = @tableName", new { tableName })).ToList();
                 "float" => "float",
                 "Int32" => "int",
                 "Int64" => "bigint",
+                "Int16" => "smallint",
+                "Byte" => "tinyint",
+                "Decimal" => "decimal",
+                "Double" => "real",
+                "Single" => "float",
+                "Char" => "nchar",
+                "Byte[]" => "binary",
                 "short" => "smallint",
                 "DateTimeOffset" => "datetimeoffset",
                 _ => $"varchar({(stringLength == 0 ? "MAX" : (object)stringLength)})",

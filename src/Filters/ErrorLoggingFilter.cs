@@ -185,7 +185,7 @@ VALUES (@RequestDate, @RequestMethod, @RequestPath, @RequestBody, @Token, @UserI
             command.Parameters.AddWithValue("@RequestDate", DateTime.Now);
             command.Parameters.AddWithValue("@RequestMethod", method);
             command.Parameters.AddWithValue("@RequestPath", path);
-            command.Parameters.AddWithValue("@RequestBody", body);
+            command.Parameters.AddWithValue("@RequestBody", (object?)body ?? DBNull.Value);
             command.Parameters.AddWithValue("@Token", token ?? string.Empty);
             command.Parameters.AddWithValue("@UserIP", userIp ?? string.Empty);
             // Absent ids are sent as DBNull so that the columns hold NULL.

@@ -40,7 +40,7 @@ namespace Telvenor.Helper.LogManagement
         private static void PushSeriLogProperties(IDiagnosticContext diagnosticContext, HttpContext httpContext)
         {
             diagnosticContext.Set("Authorization", httpContext.Request.Headers["Authorization"], false);
-            diagnosticContext.Set("Body", httpContext.Request.GetRawBodyAsync(), false);
+            diagnosticContext.Set("Body", httpContext.Request.GetRawBodyAsync().GetAwaiter().GetResult(), false);
         }
 
         public static async Task<string> GetRawBodyAsync(this HttpRequest request,

@@ -10,10 +10,12 @@ namespace Telvenor.Helper.Middleware
     {
         private readonly RequestDelegate _next;
         private readonly ILogger<AlphaMiddleware> Logger;
+        public AlphaBuilderOptions Options { get; }
 
-        public AlphaMiddleware(RequestDelegate next, ILogger<AlphaMiddleware> logger)
+        public AlphaMiddleware(RequestDelegate next, ILogger<AlphaMiddleware> logger, AlphaBuilderOptions options = null)
         {
             Logger = logger;
+            Options = options;
             _next = next;
         }
 

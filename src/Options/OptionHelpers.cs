@@ -314,15 +314,18 @@ namespace Telvenor.Helper.Options
         /// </summary>
         public static object ValueToObject(this string val, Type type)
         {
-            if (type == typeof(int) ||
-            type == typeof(Int32) ||
-            type == typeof(double) ||
-            type == typeof(int?) ||
-            type == typeof(Int32?) ||
+            if (type == typeof(double) ||
             type == typeof(double?))
             {
-                // A double target is parsed with int.TryParse, so "2.5" throws
-                // ValueParamTypeFarkli and a whole-number text comes back boxed as int.
+                bool b=double.TryParse(val, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double result);
+                if (!b) throw new TelvenorException<HelperHataKods>(HelperHataKods.ValueParamTypeFarkli);
+                return result;
+            }
+            else if (type == typeof(int) ||
+            type == typeof(Int32) ||
+            type == typeof(int?) ||
+            type == typeof(Int32?))
+            {
                 bool b=int.TryParse(val, out int result);
                 if (!b) throw new TelvenorException<HelperHataKods>(HelperHataKods.ValueParamTypeFarkli);
                 return result;

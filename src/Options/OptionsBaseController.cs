@@ -44,9 +44,9 @@ namespace Telvenor.Helper.Options
             var key = $"{modul}:{tokenInfo.IsletmeKodu}:{tokenInfo.FirmaKodu}:{tokenInfo.SubeKodu}";
             var valstr = await _noSqlService.GetString(key);
             TOptionCoreBase? val = default;
-            // A stored literal "null" skips deserialization, so val stays null and the database
-            // branch below runs.
-            if (valstr != "null")
+            // An absent key or a stored literal "null" skips deserialization, so val stays null and
+            // the database branch below runs.
+            if (valstr != null && valstr != "null")
                 val = System.Text.Json.JsonSerializer.Deserialize<TOptionCoreBase>(valstr);
             if (val == null)
             {
