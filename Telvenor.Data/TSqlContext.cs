@@ -221,7 +221,7 @@ public class TSqlContext
         private static object Duz(object deger) => deger is not JsonElement e ? deger : e.ValueKind switch
         {
             JsonValueKind.String => e.GetString(),
-            JsonValueKind.Number => e.TryGetInt64(out var l) ? l : e.GetDecimal(),
+            JsonValueKind.Number => e.TryGetInt64(out var l) ? (object)l : e.GetDecimal(),
             JsonValueKind.True => true,
             JsonValueKind.False => false,
             JsonValueKind.Null or JsonValueKind.Undefined => null,
