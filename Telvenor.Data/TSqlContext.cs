@@ -74,37 +74,36 @@ public class TSqlContext
         KapsamYaz(item, tokenInfo);
         DenetimYaz(item, "DegistirenId", "DegisiklikTarih");
         var type = item.GetType();
+        var sorgu = new Sorgu(type, new { Id = type.GetProperty("Id")?.GetValue(item) }, tokenInfo);
+        sorgu.Parametreler.AddDynamicParams(item);
         var kolonlar = DatabaseCommandHelper.Columns(type).Select(p => p.Name).Where(n => n is not ("Id" or "OlusturanId" or "OlusturmaTarih"));
-        var kapsam = tokenInfo == null ? "" : string.Concat(KapsamKolonlari.Where(k => type.GetProperty(k) != null).Select(k => $" AND [{k}] = @{k}"));
-        return await ExecuteAsync($"UPDATE [{DatabaseCommandHelper.TableName(type)}] SET {string.Join(", ", kolonlar.Select(k => $"[{k}] = @{k}"))} WHERE [Id] = @Id{kapsam}", item);
+        return await ExecuteAsync($"UPDATE [{sorgu.Tablo}] SET {string.Join(", ", kolonlar.Select(k => $"[{k}] = @{k}"))}{sorgu.Where}", sorgu.Parametreler);
     }
 
     public Task<long> DeleteAsync<T>(long id) => DeleteAsync<T>(id, null);
 
-    public async Task<long> DeleteAsync<T>(long id, TokenInfo tokenInfo)
+    public Task<long> DeleteAsync<T>(long id, TokenInfo tokenInfo) => Sil(typeof(T), id, tokenInfo);
+
+    public Task<long> RemoveAsync<T>(T entity) => Sil(entity.GetType(), entity.GetType().GetProperty("Id")?.GetValue(entity), null);
+
+    private async Task<long> Sil(Type model, object id, TokenInfo tokenInfo)
     {
-        var sorgu = new Sorgu(typeof(T), new { Id = id }, tokenInfo);
+        var sorgu = new Sorgu(model, new { Id = id }, tokenInfo);
         return await ExecuteAsync($"DELETE FROM [{sorgu.Tablo}]{sorgu.Where}", sorgu.Parametreler);
     }
 
-    public async Task<long> RemoveAsync<T>(T entity)
-    {
-        var type = entity.GetType();
-        return await ExecuteAsync($"DELETE FROM [{DatabaseCommandHelper.TableName(type)}] WHERE [Id] = @Id", new { Id = type.GetProperty("Id")?.GetValue(entity) });
-    }
+    public Task<IEnumerable<T>> Listele<T>() => Oku<T>(new Sorgu(typeof(T), null, null));
 
-    public Task<IEnumerable<T>> Listele<T>() => Listele<T>(new Sorgu(typeof(T), null, null));
+    public Task<IEnumerable<T>> Listele<T>(object filter) => Oku<T>(new Sorgu(typeof(T), filter, null));
 
-    public Task<IEnumerable<T>> Listele<T>(object filter) => Listele<T>(new Sorgu(typeof(T), filter, null));
-
-    public Task<IEnumerable<T>> Listele<T>(TokenInfo tokenInfo) => Listele<T>(new Sorgu(typeof(T), null, tokenInfo));
+    public Task<IEnumerable<T>> Listele<T>(TokenInfo tokenInfo) => Oku<T>(new Sorgu(typeof(T), null, tokenInfo));
 
     /// <summary>
     /// With tokenFilter true only the rows inside the token's IsletmeId, FirmaId and SubeId.
     /// </summary>
-    public Task<IEnumerable<T>> Listele<T>(object filter, TokenInfo tokenInfo, bool tokenFilter) => Listele<T>(new Sorgu(typeof(T), filter, tokenFilter ? tokenInfo : null));
+    public Task<IEnumerable<T>> Listele<T>(object filter, TokenInfo tokenInfo, bool tokenFilter) => Oku<T>(new Sorgu(typeof(T), filter, tokenFilter ? tokenInfo : null));
 
-    public Task<IEnumerable<T>> Listele<T>(GeneralFilter filter, TokenInfo tokenInfo = null) => Listele<T>(new Sorgu(typeof(T), filter, tokenInfo));
+    public Task<IEnumerable<T>> Listele<T>(GeneralFilter filter, TokenInfo tokenInfo = null) => Oku<T>(new Sorgu(typeof(T), filter, tokenInfo));
 
     public async Task<long> RowCountAsync<T>(GeneralFilter filter, TokenInfo tokenInfo = null)
     {
@@ -120,7 +119,7 @@ public class TSqlContext
         return await connection.QueryFirstOrDefaultAsync<T>($"SELECT TOP 1 * FROM [{sorgu.Tablo}]{sorgu.Where}", sorgu.Parametreler);
     }
 
-    private async Task<IEnumerable<T>> Listele<T>(Sorgu sorgu)
+    private async Task<IEnumerable<T>> Oku<T>(Sorgu sorgu)
     {
         return await QueryAsync<T>($"SELECT * FROM [{sorgu.Tablo}]{sorgu.Where}", sorgu.Parametreler);
     }

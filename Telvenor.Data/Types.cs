@@ -62,12 +62,12 @@ namespace Telvenor.Data
         /// <summary>
         /// The [Table] name, else the class name.
         /// </summary>
-        public static string TableName(Type type) => type.GetCustomAttribute<TableAttribute>()?.Name ?? type.Name;
+        internal static string TableName(Type type) => type.GetCustomAttribute<TableAttribute>()?.Name ?? type.Name;
 
         /// <summary>
         /// Public read/write properties without [NotMapped].
         /// </summary>
-        public static PropertyInfo[] Columns(Type type) => type.GetProperties()
+        internal static PropertyInfo[] Columns(Type type) => type.GetProperties()
             .Where(p => p.CanRead && p.CanWrite && p.GetCustomAttribute<NotMappedAttribute>() == null).ToArray();
 
         public static string TakeInsertCommand(object model, bool includeId)

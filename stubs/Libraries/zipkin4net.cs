@@ -20,7 +20,7 @@ namespace zipkin4net
         public static Trace Current
         {
             get => current.Value;
-            set => current.Value = value;
+            internal set => current.Value = value;
         }
 
         internal Span Span { get; }
