@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json;
 using Dapper;
 using Microsoft.Data.SqlClient;
@@ -15,7 +14,6 @@ namespace Telvenor.Data;
 /// </summary>
 public class TSqlContext
 {
-    private static readonly string[] KapsamKolonlari = { "IsletmeId", "FirmaId", "SubeId" };
     private readonly string connectionString;
     private readonly ConnectionType connectionType;
     private TokenInfo token;
@@ -127,10 +125,14 @@ public class TSqlContext
     private static void KapsamYaz(object item, TokenInfo tokenInfo)
     {
         if (tokenInfo == null) return;
-        Yaz(item, "IsletmeId", tokenInfo.IsletmeKodu);
-        Yaz(item, "FirmaId", tokenInfo.FirmaKodu);
-        Yaz(item, "SubeId", tokenInfo.SubeKodu);
+        foreach (var (kolon, deger) in Kapsam(tokenInfo)) Yaz(item, kolon, deger);
     }
+
+    /// <summary>
+    /// The token's scope as the tables name it.
+    /// </summary>
+    private static (string Kolon, long Deger)[] Kapsam(TokenInfo tokenInfo) =>
+        [("IsletmeId", tokenInfo.IsletmeKodu), ("FirmaId", tokenInfo.FirmaKodu), ("SubeId", tokenInfo.SubeKodu)];
 
     private void DenetimYaz(object item, string kullaniciKolonu, string tarihKolonu)
     {
@@ -184,9 +186,8 @@ public class TSqlContext
             }
             if (tokenInfo != null)
             {
-                var kapsam = new Dictionary<string, long> { ["IsletmeId"] = tokenInfo.IsletmeKodu, ["FirmaId"] = tokenInfo.FirmaKodu, ["SubeId"] = tokenInfo.SubeKodu };
-                foreach (var k in KapsamKolonlari.Where(k => kolonlar.Any(c => c.Name == k)))
-                    kosullar.Add(Kosul(k, "equal", kapsam[k]));
+                foreach (var (kolon, deger) in Kapsam(tokenInfo).Where(k => kolonlar.Any(c => c.Name == k.Kolon)))
+                    kosullar.Add(Kosul(kolon, "equal", deger));
             }
         }
 
