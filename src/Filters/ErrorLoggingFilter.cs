@@ -100,9 +100,8 @@ namespace Telvenor.Helper.Filters
             
                 var parseAuthToken = tokenValue.Payload.TryGetValue("AuthToken", out var authToken);
                 // With an AuthToken claim the cache key is "AuthToken:{claim}", so claim 42 gives
-                // "AuthToken:42". Otherwise the key is the token with "Bearer " replaced by
-                // "Token:".
-                var key = token.Replace("Bearer ", "Token:");
+                // "AuthToken:42". Otherwise the key is "Token:" before the token.
+                var key = "Token:" + token;
                 if(parseAuthToken)
                     key = $"AuthToken:{authToken}";
                 

@@ -96,7 +96,7 @@ namespace Telvenor.Helper.Middleware
                 bool parseAuthToken = tokenValue.Payload.TryGetValue("AuthToken", out var authToken);
 
 
-                var key = token.Replace("Bearer ", "Token:");
+                var key = "Token:" + token;
                 if (parseAuthToken)
                 {
                     key = $"AuthToken:{authToken}";

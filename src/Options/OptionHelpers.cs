@@ -317,7 +317,7 @@ namespace Telvenor.Helper.Options
             if (type == typeof(double) ||
             type == typeof(double?))
             {
-                bool b=double.TryParse(val, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double result);
+                bool b=double.TryParse(val, out double result);
                 if (!b) throw new TelvenorException<HelperHataKods>(HelperHataKods.ValueParamTypeFarkli);
                 return result;
             }

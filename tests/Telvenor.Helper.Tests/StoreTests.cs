@@ -55,19 +55,22 @@ public class NoSqlServiceTests : IDisposable
     [Fact]
     public async Task TokenValidateMiddlewarePassesCachedTokensAndExceptedPaths()
     {
+        var bilinen = Yardimci.Jwt(Yardimci.JwtKey, ("UserId", "1"));
+        await service.Set("Token:" + bilinen, new ParsedTokenDto { UserId = 1 }, null, "authToken");
         await service.Set("AuthToken:bilinen", new ParsedTokenDto { UserId = 1 }, null, "authToken");
         using var host = await TestHost(app => app.UseMiddleware<TokenValidateMiddleware>());
         var client = host.GetTestClient();
 
-        async Task<HttpStatusCode> Durum(string yol, string? authToken)
+        async Task<HttpStatusCode> Durum(string yol, string? token)
         {
             var request = new HttpRequestMessage(HttpMethod.Get, yol);
-            if (authToken != null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Yardimci.Jwt(Yardimci.JwtKey, ("AuthToken", authToken)));
+            if (token != null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             return (await client.SendAsync(request)).StatusCode;
         }
 
-        Assert.Equal(HttpStatusCode.OK, await Durum("/api/Veri", "bilinen"));
-        Assert.Equal(HttpStatusCode.Unauthorized, await Durum("/api/Veri", "bilinmeyen"));
+        Assert.Equal(HttpStatusCode.OK, await Durum("/api/Veri", bilinen));
+        Assert.Equal(HttpStatusCode.OK, await Durum("/api/Veri", Yardimci.Jwt(Yardimci.JwtKey, ("AuthToken", "bilinen"))));
+        Assert.Equal(HttpStatusCode.Unauthorized, await Durum("/api/Veri", Yardimci.Jwt(Yardimci.JwtKey, ("AuthToken", "bilinmeyen"))));
         Assert.Equal(HttpStatusCode.Unauthorized, await Durum("/api/Veri", null));
         Assert.Equal(HttpStatusCode.OK, await Durum("/api/PanoIzle", null));
     }

@@ -89,6 +89,7 @@ public class OptionHelpersTests
     [Fact]
     public async Task OptionObjectToRecordsAndBack()
     {
+        CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
         var kayitlar = await new OrnekOptions { IsletmeId = 1, FirmaId = 2, SubeId = 3, SayfaBoyutu = 40, KdvOrani = 0.18 }.ToOptionModel();
 
         var sayfa = kayitlar.Single(k => k.Name == "SayfaBoyutu");

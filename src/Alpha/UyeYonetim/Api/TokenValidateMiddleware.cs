@@ -58,7 +58,7 @@ namespace Alpha.UyeYonetim.Api
                     var handler = new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler();
                     var tokenValue = handler.ReadJwtToken(token.Split(' ').Last());
                     var parseAuthToken = tokenValue.Payload.TryGetValue("AuthToken", out var authToken);
-                    var key = token.Replace("Bearer ", "Token:");
+                    var key = "Token:" + token;
                     if (parseAuthToken) key = $"AuthToken:{authToken}";
                     var parsedToken = noSqlService.Get<ParsedTokenDto>(key, "authToken").Result;
                     return parsedToken;
