@@ -15,7 +15,9 @@ using Serilog.Core;
 using Serilog.Events;
 using Serilog.Extensions.Hosting;
 using Stubs.Hosts;
+using Telvenor.Data;
 using Telvenor.Exceptions;
+using Telvenor.Helper.DbDiff;
 using Telvenor.Helper.DistributedTracing;
 using Telvenor.Helper.LogManagement;
 using Telvenor.Helper.Middleware;
@@ -80,6 +82,9 @@ public class MiddlewareTests
 public sealed class OrnekServis : IAsyncLifetime
 {
     public MongoStandIn Mongo { get; } = new MongoStandIn("127.0.0.1", 0).Start();
+    public SqlServerStandIn SqlServer { get; } = new SqlServerStandIn("127.0.0.1", 0).Start();
+    public string Veritabani(string katalog) => $"Data Source=127.0.0.1,{SqlServer.Port};Initial Catalog={katalog}";
+    public TSqlContext Ornek => new(Veritabani("Ornek") + ";Encrypt=false");
     public WebApplication Zipkin { get; } = HttpStandIns.Zipkin("http://127.0.0.1:0");
     public WebApplication Hedef { get; private set; } = null!;
     public List<string> GeriAlmalar { get; } = new();
@@ -88,6 +93,11 @@ public sealed class OrnekServis : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await Zipkin.StartAsync();
+        await Ornek.ExecuteAsync(File.ReadAllText("Schema.sql"));
+        var noSql = Yardimci.NoSql(Mongo.Port);
+        foreach (var isletme in new[] { 101, 102, 201, 301, 401 }) await noSql.SetString($"DbInfo:{isletme}", Veritabani("Ornek"), null);
+        await noSql.SetString("DbInfo:601", Veritabani("Bos"), null);
+        await new DbDiffManager(Veritabani("Ornek") + ";Encrypt=false").DbUpdate(typeof(Example.Models.Urun));
         var builder = WebApplication.CreateSlimBuilder();
         Hedef = builder.Build();
         Hedef.Urls.Add("http://127.0.0.1:0");
@@ -101,7 +111,10 @@ public sealed class OrnekServis : IAsyncLifetime
             b.ConfigureAppConfiguration((_, c) => c.AddInMemoryCollection(new Dictionary<string, string?>
             {
                 ["Telvenor.Data:MongoPort"] = Mongo.Port.ToString(),
-                ["Zipkin:Url"] = Zipkin.Urls.First()
+                ["Zipkin:Url"] = Zipkin.Urls.First(),
+                ["ConnectionStrings:MSSQLConnection"] = Veritabani("Ornek") + ";Encrypt=false",
+                ["Log"] = "true",
+                ["LogError"] = "true"
             }));
             b.ConfigureServices(s => s.AddTransient<IStartupFilter, IzlemeUcu>());
         });
@@ -113,6 +126,7 @@ public sealed class OrnekServis : IAsyncLifetime
         await Hedef.DisposeAsync();
         await Zipkin.DisposeAsync();
         Mongo.Dispose();
+        SqlServer.Dispose();
     }
 
     /// <summary>
@@ -135,7 +149,7 @@ public sealed class OrnekServis : IAsyncLifetime
 }
 
 [Collection(nameof(Sirali))]
-public class ExampleServiceTests(OrnekServis servis) : IClassFixture<OrnekServis>
+public partial class ExampleServiceTests(OrnekServis servis) : IClassFixture<OrnekServis>
 {
     private readonly HttpClient client = servis.Factory.CreateClient();
 

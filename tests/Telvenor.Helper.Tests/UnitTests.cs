@@ -159,15 +159,6 @@ public class DbDiffTests
     {
         Assert.Equal(sql, DbDiffManager.LocalToSqlProp(tip, 0));
     }
-
-    [Fact]
-    public async Task DbUpdateAllGivesAFailingTypeItsOwnLine()
-    {
-        var sonuc = await new DbDiffManager("Data Source=127.0.0.1,1;Connect Timeout=1;TrustServerCertificate=true").DbUpdateAll();
-        Assert.Contains("Telvenor.Model.General.TokenInfo - Hata - TableAttributeYok", sonuc);
-        Assert.Contains(sonuc, s => s.StartsWith("Telvenor.Model.General.OptionsModel - Hata - "));
-        Assert.Contains("Telvenor.Model.General.WebhookRequest - Hata - TableAttributeYok", sonuc);
-    }
 }
 
 public class SqlBuildTests

@@ -28,4 +28,13 @@ public static class Yardimci
 
     public static NoSqlService NoSql(int port) =>
         new(Ayarlar(("Telvenor.Data:MongoUrl", "127.0.0.1"), ("Telvenor.Data:MongoPort", port.ToString())));
+
+    /// <summary>
+    /// Waits up to five seconds for what a background job writes.
+    /// </summary>
+    public static async Task Bekle(Func<Task<bool>> kosul)
+    {
+        for (var i = 0; i < 50 && !await kosul(); i++) await Task.Delay(100);
+        Assert.True(await kosul());
+    }
 }
