@@ -1,4 +1,7 @@
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Grpc.Core;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -10,6 +13,8 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
@@ -17,6 +22,7 @@ using Serilog.Extensions.Hosting;
 using Stubs.Hosts;
 using Telvenor.Data;
 using Telvenor.Exceptions;
+using Telvenor.Helper.Configurations;
 using Telvenor.Helper.DbDiff;
 using Telvenor.Helper.DistributedTracing;
 using Telvenor.Helper.LogManagement;
@@ -72,6 +78,100 @@ public class MiddlewareTests
         await client.PostAsync("/", new StringContent("{\"Ad\":\"govde\"}"));
         var body = Assert.IsType<ScalarValue>(Assert.Single(toplayici.Olaylar).Properties["Body"]);
         Assert.Equal("{\"Ad\":\"govde\"}", body.Value);
+    }
+    [Fact]
+    public async Task RequestBodyLogWritesAFailingPostsBodyAndClaimsOnly()
+    {
+        var toplayici = new Toplayici();
+        Log.Logger = new LoggerConfiguration().WriteTo.Sink(toplayici).CreateLogger();
+        var client = await Istemci(s => s.AddSingleton(Yardimci.Ayarlar(("TelvenorLogging:AddRequestBody", "true"), ("TelvenorLogging:AddAuthorizationDetail", "true"))), app =>
+        {
+            app.UseTelvenorRequestBodyLogMiddleware();
+            app.Run(context => Task.FromResult(context.Response.StatusCode = context.Request.Path == "/hata" ? 400 : 200));
+        });
+        async Task Gonder(string yol)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, yol) { Content = new StringContent("govde") };
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Yardimci.Jwt(Yardimci.JwtKey, ("UserId", "12")));
+            await client.SendAsync(request);
+        }
+
+        await Gonder("/tamam");
+        Assert.Empty(toplayici.Olaylar);
+        await Gonder("/hata");
+        Assert.Equal(2, toplayici.Olaylar.Count);
+        Assert.Equal("Request Body: \"govde\"", toplayici.Olaylar[0].RenderMessage());
+        Assert.Contains("\\\"Type\\\":\\\"UserId\\\",\\\"Value\\\":\\\"12\\\"", toplayici.Olaylar[1].RenderMessage());
+    }
+
+    /// <summary>
+    /// A gRPC service bound in code: deneme.Selam/Ver answers "Selam " and the text it gets.
+    /// </summary>
+    [BindServiceMethod(typeof(SelamServisi), nameof(BindService))]
+    public class SelamServisi
+    {
+        private static readonly Marshaller<string> Metin = Marshallers.Create(Encoding.UTF8.GetBytes, Encoding.UTF8.GetString);
+
+        public static void BindService(ServiceBinderBase binder, SelamServisi servis) =>
+            binder.AddMethod(new Method<string, string>(MethodType.Unary, "deneme.Selam", "Ver", Metin, Metin), (UnaryServerMethod<string, string>)null!);
+
+        public virtual Task<string> Ver(string ad, ServerCallContext context) => Task.FromResult("Selam " + ad);
+    }
+
+    [Fact]
+    public async Task GrpcWebCallIsAnsweredAndItsPathAllowsAnyOrigin()
+    {
+        var ayarlar = Yardimci.Ayarlar(("TokensJwt:Key", Yardimci.JwtKey));
+        var client = await Istemci(s =>
+        {
+            s.AddTelvenorBase<Example.Models.OrnekDbContext>(ayarlar, "Deneme", "Telvenor.Model.General", "Deneme", grpcEnable: true);
+            s.AddJWT(ayarlar);
+        }, app => app.UseTelvenorBase<SelamServisi>(app.Environment, ayarlar, "Deneme", grpcEnable: true));
+
+        var cerceve = new byte[] { 0, 0, 0, 0, 3 }.Concat("Ali"u8.ToArray()).ToArray();
+        var cevap = await client.PostAsync("/deneme.Selam/Ver", new ByteArrayContent(cerceve) { Headers = { ContentType = new("application/grpc-web") } });
+        var govde = await cevap.Content.ReadAsByteArrayAsync();
+        Assert.Equal("Selam Ali", Encoding.UTF8.GetString(govde, 5, govde[4]));
+
+        var onUcus = new HttpRequestMessage(HttpMethod.Options, "/deneme.Selam/Ver");
+        onUcus.Headers.Add("Origin", "http://baska.example");
+        onUcus.Headers.Add("Access-Control-Request-Method", "POST");
+        Assert.Equal("*", (await client.SendAsync(onUcus)).Headers.GetValues("Access-Control-Allow-Origin").Single());
+    }
+
+    [Fact]
+    public async Task ExampleInProductionRegistersWithConsul()
+    {
+        await using var consul = HttpStandIns.Consul("http://127.0.0.1:0");
+        await consul.StartAsync();
+        var dinleyici = new TcpListener(IPAddress.Loopback, 0);
+        dinleyici.Start();
+        var port = ((IPEndPoint)dinleyici.LocalEndpoint).Port;
+        dinleyici.Stop();
+
+        using var ornek = Example.Program.CreateHostBuilder([$"--contentRoot={Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../example"))}",
+            "--environment=Production", $"--urls=http://127.0.0.1:{port}", $"--ConsulConfig:Port={new Uri(consul.Urls.First()).Port}", "--Zipkin:Active=false"]).Build();
+        await ornek.StartAsync();
+        var kayit = JsonNode.Parse(await new HttpClient().GetStringAsync(consul.Urls.First() + "/v1/agent/services"))!["ornek-1"]!;
+        Assert.Equal(("ornek", "127.0.0.1", port), ((string?)kayit["Service"], (string?)kayit["Address"], (int)kayit["Port"]!));
+        await ornek.StopAsync();
+    }
+}
+
+public class GraylogTests
+{
+    [Fact]
+    public async Task ConfigureLoggingGraylogSendsGelfToGraylogHostAndNeedsIt()
+    {
+        using var udp = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 12201));
+        using var host = new HostBuilder().ConfigureAppConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string?> { ["GraylogHost"] = "127.0.0.2" }))
+            .ConfigureLoggingGraylog().Build();
+        host.Services.GetRequiredService<ILoggerFactory>().CreateLogger("Deneme").LogWarning("graylog'a giden");
+        var gelf = JsonNode.Parse((await udp.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5))).Buffer)!;
+        Assert.Equal(("graylog'a giden", 4, "Deneme"), ((string?)gelf["short_message"], (int)gelf["level"]!, (string?)gelf["_logger"]));
+
+        var hata = Assert.Throws<Exception>(() => new HostBuilder().ConfigureLoggingGraylog().Build());
+        Assert.StartsWith("AppSetting.json üzerinde GraylogHost", hata.Message);
     }
 }
 
