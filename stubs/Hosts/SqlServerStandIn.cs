@@ -188,18 +188,17 @@ public sealed class SqlServerStandIn : IDisposable
         var ad = Encoding.Unicode.GetString(m, p + 1, m[p] * 2);
         p += 1 + m[p] * 2 + 1;
         var tip = m[p++];
-        if (tip is 0xE7 or 0xA7 or 0xEF or 0xAF)
+        if (tip == 0xE7)
         {
             var enCok = BinaryPrimitives.ReadUInt16LittleEndian(m.AsSpan(p));
             p += 7;
-            var kodlama = tip is 0xE7 or 0xEF ? Encoding.Unicode : Encoding.Latin1;
             if (enCok != 0xFFFF)
             {
                 var uzunluk = BinaryPrimitives.ReadUInt16LittleEndian(m.AsSpan(p));
                 p += 2;
                 if (uzunluk == 0xFFFF) return (ad, DBNull.Value);
                 p += uzunluk;
-                return (ad, kodlama.GetString(m, p - uzunluk, uzunluk));
+                return (ad, Encoding.Unicode.GetString(m, p - uzunluk, uzunluk));
             }
             var toplam = BinaryPrimitives.ReadUInt64LittleEndian(m.AsSpan(p));
             p += 8;
@@ -207,9 +206,9 @@ public sealed class SqlServerStandIn : IDisposable
             var metin = new MemoryStream();
             for (int parca; (parca = BinaryPrimitives.ReadInt32LittleEndian(m.AsSpan(p))) > 0; p += parca) metin.Write(m, p += 4, parca);
             p += 4;
-            return (ad, kodlama.GetString(metin.ToArray()));
+            return (ad, Encoding.Unicode.GetString(metin.ToArray()));
         }
-        var olcek = tip switch { 0x2A => m[p++], 0x6A or 0x6C => m[(p += 3) - 1], _ => m[p++] };
+        var olcek = tip is 0x6A or 0x6C ? m[(p += 3) - 1] : m[p++];
         var len = m[p++];
         var v = m.AsSpan(p, len);
         p += len;
@@ -404,8 +403,7 @@ public sealed class SqlServerStandIn : IDisposable
             var ornek = satirlar.Select(s => s[k]).FirstOrDefault(v => v is not DBNull);
             tipler[k] = tip = tip switch
             {
-                "tinyint" or "smallint" or "int" or "bigint" or "bit" or "datetime" or "smalldatetime" or "date" or "datetime2"
-                    or "decimal" or "numeric" or "money" or "float" or "real" or "uniqueidentifier" => tip,
+                "tinyint" or "smallint" or "int" or "bigint" or "bit" or "datetime" or "datetime2" or "decimal" or "float" or "real" or "uniqueidentifier" => tip,
                 "blob" when ornek is long => "bigint",
                 "blob" when ornek is double => "float",
                 _ => "nvarchar"
@@ -415,9 +413,9 @@ public sealed class SqlServerStandIn : IDisposable
             {
                 case "tinyint" or "smallint" or "int" or "bigint": w.Write((byte)0x26); w.Write(Boy(tip)); break;
                 case "bit": w.Write([0x68, 1]); break;
-                case "datetime" or "smalldatetime" or "date": w.Write([0x6F, 8]); break;
+                case "datetime": w.Write([0x6F, 8]); break;
                 case "datetime2": w.Write([0x2A, 7]); break;
-                case "decimal" or "numeric" or "money":
+                case "decimal":
                     olcekler[k] = (byte)satirlar.Select(s => s[k] is DBNull ? 0 : Convert.ToDecimal(s[k], CultureInfo.InvariantCulture).Scale).DefaultIfEmpty(0).Max();
                     w.Write([0x6A, 17, 38, olcekler[k]]);
                     break;
@@ -453,7 +451,7 @@ public sealed class SqlServerStandIn : IDisposable
                 w.Write(BitConverter.GetBytes(Convert.ToInt64(v, c))[..boy]);
                 break;
             case "bit": w.Write((byte)1); w.Write((byte)(Convert.ToInt64(v, c) != 0 ? 1 : 0)); break;
-            case "datetime" or "smalldatetime" or "date" or "datetime2":
+            case "datetime" or "datetime2":
                 var t = DateTime.Parse(Convert.ToString(v, c)!, c);
                 if (tip == "datetime2")
                 {
@@ -468,7 +466,7 @@ public sealed class SqlServerStandIn : IDisposable
                     w.Write((uint)Math.Round(t.TimeOfDay.Ticks * 300.0 / TimeSpan.TicksPerSecond));
                 }
                 break;
-            case "decimal" or "numeric" or "money":
+            case "decimal":
                 var d = decimal.Truncate(Math.Round(Convert.ToDecimal(v, c), olcek) * (decimal)Math.Pow(10, olcek));
                 var b = decimal.GetBits(d);
                 w.Write((byte)17); w.Write((byte)(d < 0 ? 0 : 1));
