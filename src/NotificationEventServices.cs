@@ -62,12 +62,11 @@ namespace Telvenor.Helper
             // queue keeps draining.
             try
             {
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 // The setting holds only host and optional port; the scheme and path are added
                 // here.
                 var Url = "http://" + _configuration["Telvenor.Data:NotificationUrl"] + "/api/v1/Collect/Collect/Collect";
                 await client.PostAsync(Url, new StringContent(JsonSerializer.Serialize(model), Encoding.UTF8, "application/json"));
-                client.Dispose();
             }
             catch (Exception)
             {

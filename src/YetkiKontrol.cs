@@ -37,7 +37,8 @@ public class YetkiRequirementFilter : IAuthorizationFilter
     public void OnAuthorization(AuthorizationFilterContext context)
     {
         var authToken = context.HttpContext.Request.Headers["Authorization"].ToString();
-        if (string.IsNullOrEmpty(authToken))
+        // Only a token that authentication validated (signature and expiry) is read below.
+        if (string.IsNullOrEmpty(authToken) || context.HttpContext.User.Identity?.IsAuthenticated != true)
         {
             context.Result = new UnauthorizedResult();
         }

@@ -82,6 +82,8 @@ namespace Telvenor.Helper.Configurations
                     EncryptionAlgorithm = EncryptionAlgorithm.AES_256_CBC,
                     ValidationAlgorithm = ValidationAlgorithm.HMACSHA256,
                 });
+            // A null naming policy keeps JSON property names exactly as declared in C# instead of
+            // camelCase.
             if (setPropertyNamingPolicy)
             {
                 services.AddControllers()
@@ -89,10 +91,7 @@ namespace Telvenor.Helper.Configurations
             }
 
 
-            // A null naming policy keeps JSON property names exactly as declared in C# instead of
-            // camelCase.
-            services.AddControllers()
-                        .AddJsonOptions(opts => opts.JsonSerializerOptions.PropertyNamingPolicy = null);
+            services.AddControllers();
 
             services.AddSwaggerGen(c =>
             {
@@ -219,11 +218,12 @@ namespace Telvenor.Helper.Configurations
             // Runs before UseAuthentication, so HttpContext.User is not yet populated from the
             // token here.
             app.UseMiddleware<AlphaMiddleware>();
+            // CORS comes before authentication, so a preflight is answered without a token.
+            app.UseCors(ECorsPolicy.MaxyGlobalCorsPolicy.ToString());
 
             app.UseAuthentication();
 
             app.UseAuthorization();
-            app.UseCors(ECorsPolicy.MaxyGlobalCorsPolicy.ToString());
 
 
             bool.TryParse(configuration["Log"] ?? "false", out var log);
@@ -299,8 +299,7 @@ namespace Telvenor.Helper.Configurations
         }
 
         /// <summary>
-        /// A non-empty key argument wins over TokensJwt:Key; when both are empty the built-in key
-        /// is used.
+        /// A non-empty key argument wins over TokensJwt:Key; when both are empty it throws.
         /// </summary>
         public static IServiceCollection AddJWT(this IServiceCollection services, IConfiguration configuration, string jwtSecretKeyBilgisi = "", string defaultAuthenticateScheme = "TelvenorGateWayKey")
         {
@@ -308,7 +307,9 @@ namespace Telvenor.Helper.Configurations
             {
                 jwtSecretKeyBilgisi = configuration["TokensJwt:Key"];
             }
-            var symmetricSecurityKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(string.IsNullOrEmpty(jwtSecretKeyBilgisi) ? "JWT_SIGNING_KEY_PLACEHOLDER_REPLACE_WITH_A_LONG_RANDOM_SECRET_VALUE_0123456789" : jwtSecretKeyBilgisi));
+            if (string.IsNullOrEmpty(jwtSecretKeyBilgisi))
+                throw new Exception($"{HelperErrorCodes.JWT_CONFIG_NOTFOUND}: AppSetting.json üzerinde TokensJwt:Key parametresi eklenmelidir");
+            var symmetricSecurityKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(jwtSecretKeyBilgisi));
             // Issuer and audience are not validated, so their configured values have no effect.
             // With zero skew a token is rejected as soon as its expiry passes, and a token without
             // expiry is rejected.

@@ -15,7 +15,7 @@ namespace Telvenor.Helper.Filters
     /// Handles unhandled action exceptions by writing the request, the caller's ids from the token
     /// and the error message as one row in TblApiRequestLogs.
     /// </summary>
-    public class ErrorLoggingFilter : IExceptionFilter
+    public class ErrorLoggingFilter : IAsyncExceptionFilter
     {
         private readonly ILogger<ErrorLoggingFilter> _logger;
         private readonly IConfiguration _configuration;
@@ -28,7 +28,7 @@ namespace Telvenor.Helper.Filters
             _noSqlService = noSqlService;
         }
 
-        public async void OnException(ExceptionContext context)
+        public async Task OnExceptionAsync(ExceptionContext context)
         {
             var httpContext = context.HttpContext;
             var request = httpContext.Request;
@@ -64,21 +64,29 @@ namespace Telvenor.Helper.Filters
             // A null result leaves every id empty, and those ids are written as NULL.
             ParsedTokenDto? parsedToken = await ParseTokenAsync(token, _noSqlService);
 
-            await InsertLogToDatabase(
-                method,
-                path,
-                body,
-                token,
-                userIp,
-                parsedToken?.UserId,
-                parsedToken?.IsletmeId,
-                parsedToken?.FirmaId,
-                parsedToken?.SubeId,
-                controller,
-                action,
-                localIp,
-                errorMessage
-            );
+            // A failed insert is logged, and the action's own exception goes on to the pipeline.
+            try
+            {
+                await InsertLogToDatabase(
+                    method,
+                    path,
+                    body,
+                    token,
+                    userIp,
+                    parsedToken?.UserId,
+                    parsedToken?.IsletmeId,
+                    parsedToken?.FirmaId,
+                    parsedToken?.SubeId,
+                    controller,
+                    action,
+                    localIp,
+                    errorMessage
+                );
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError("Log kayıt hatası: " + ex.Message);
+            }
         }
 
         /// <summary>

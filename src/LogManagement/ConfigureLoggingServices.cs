@@ -39,7 +39,8 @@ namespace Telvenor.Helper.LogManagement
         
         private static void PushSeriLogProperties(IDiagnosticContext diagnosticContext, HttpContext httpContext)
         {
-            diagnosticContext.Set("Authorization", httpContext.Request.Headers["Authorization"], false);
+            // The property masks the credential.
+            diagnosticContext.Set("Authorization", "***", false);
             diagnosticContext.Set("Body", httpContext.Request.GetRawBodyAsync().GetAwaiter().GetResult(), false);
         }
 

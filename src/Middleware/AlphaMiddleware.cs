@@ -37,7 +37,7 @@ namespace Telvenor.Helper.Middleware
 
         private async Task HandleExceptionAsync(HttpContext httpContext, Exception exception)
         {
-            Logger.LogError(message: exception.Message, exception);
+            Logger.LogError(exception, "{Message}", exception.Message);
 
             var result = System.Text.Json.JsonSerializer.Serialize(new HttpTelvenorHata
             {
@@ -53,11 +53,11 @@ namespace Telvenor.Helper.Middleware
         {
             if (exception.HttpTelvenorHata.StatusCode >= System.Net.HttpStatusCode.InternalServerError)
             {
-                Logger.LogError(message: exception.Message, exception);
+                Logger.LogError(exception, "{Message}", exception.Message);
             }
             else
             {
-                Logger.LogWarning(message: exception.Message, exception);
+                Logger.LogWarning(exception, "{Message}", exception.Message);
             }
 
             var result = System.Text.Json.JsonSerializer.Serialize(exception.HttpTelvenorHata);

@@ -58,22 +58,29 @@ namespace Telvenor.Helper.Middleware
 
             if (parsedToken != null)
             {
-                // Veritabanına log kaydını ekle
-                await InsertLogToDatabase(
-                    context.Request.Method,
-                    context.Request.Path,
-                    requestBody,
-                    token,
-                    userIp,
-                    parsedToken.UserId,
-                    parsedToken.IsletmeId,
-                    parsedToken.FirmaId,
-                    parsedToken.SubeId,
-                    controller,
-                    action,
-                    localIp,
-                    "" //Herhangi bir hata olursa buraya gönderilsin
-                );
+                // Veritabanına log kaydını ekle; kayıt hatası isteği durdurmaz
+                try
+                {
+                    await InsertLogToDatabase(
+                        context.Request.Method,
+                        context.Request.Path,
+                        requestBody,
+                        token,
+                        userIp,
+                        parsedToken.UserId,
+                        parsedToken.IsletmeId,
+                        parsedToken.FirmaId,
+                        parsedToken.SubeId,
+                        controller,
+                        action,
+                        localIp,
+                        "" //Herhangi bir hata olursa buraya gönderilsin
+                    );
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError("Log kayıt hatası: " + ex.Message);
+                }
             }
 
             // Sonraki middleware'e geç

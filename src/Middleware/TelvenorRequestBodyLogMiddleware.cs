@@ -44,12 +44,14 @@ namespace Telvenor.Helper.Middleware
 
             if (context.Response.StatusCode >= 400 && !string.IsNullOrEmpty(context.Request?.Headers.Authorization) && bool.TryParse(configuration["TelvenorLogging:AddAuthorizationDetail"], out var addAuthorizationDetail) && addAuthorizationDetail)
             {
-                // This takes the text after the first space, so a header without a space throws
-                // after the response has already run.
-                var token = context.Request.Headers.Authorization.ToString().Split(" ")[1];
+                // This takes the text after the last space; a value that is no JWT is not logged.
+                var token = context.Request.Headers.Authorization.ToString().Split(" ").Last();
                 JwtSecurityTokenHandler handler = new JwtSecurityTokenHandler();
-                JwtSecurityToken jwtSecurityToken = handler.ReadJwtToken(token);
-                Serilog.Log.Error("Authorization Detail: {@AuthorizationDetail}", JsonConvert.SerializeObject(jwtSecurityToken.Claims));
+                if (handler.CanReadToken(token))
+                {
+                    JwtSecurityToken jwtSecurityToken = handler.ReadJwtToken(token);
+                    Serilog.Log.Error("Authorization Detail: {@AuthorizationDetail}", JsonConvert.SerializeObject(jwtSecurityToken.Claims));
+                }
             }
         }
     }

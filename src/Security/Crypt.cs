@@ -14,7 +14,7 @@ namespace Telvenor.Helper.Security
            
             ServiceCollection SCollection = new ServiceCollection();
             SCollection.AddDataProtection();
-            ServiceProvider LockerKey = SCollection.BuildServiceProvider();
+            using ServiceProvider LockerKey = SCollection.BuildServiceProvider();
             CryptService locker = ActivatorUtilities.CreateInstance<CryptService>(LockerKey);
            
             return await locker.Encrypt(input,_key);
@@ -30,7 +30,7 @@ namespace Telvenor.Helper.Security
            
             ServiceCollection SCollection = new ServiceCollection();
             SCollection.AddDataProtection();
-            ServiceProvider LockerKey = SCollection.BuildServiceProvider();
+            using ServiceProvider LockerKey = SCollection.BuildServiceProvider();
             CryptService locker = ActivatorUtilities.CreateInstance<CryptService>(LockerKey);
 
             return await locker.Decrypt(input, _key);

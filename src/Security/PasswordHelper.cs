@@ -18,8 +18,7 @@ namespace Telvenor.Helper.Security
         public static async Task<bool> CheckPass(this SSOKullanici sSOKullanici, string sifre)
         {
             var fkey = await Crypt.DecryptPassword(sSOKullanici.Password, sSOKullanici.Guid.ToString());
-            sSOKullanici.Password = await Crypt.DecryptPassword(fkey);
-            return sSOKullanici.Password == sifre;
+            return await Crypt.DecryptPassword(fkey) == sifre;
         }
     }
 }

@@ -67,7 +67,7 @@ namespace Telvenor.Helper.ServiceDiscovery
             {
                 ID = serviceId,
                 Name = serviceName,
-                Address = ip.Replace("http://", "").Replace("https://", "") ?? "",
+                Address = ip?.Replace("http://", "").Replace("https://", "") ?? "",
                 Port = uri.Port,
                 Tags = new[] { serviceName },
                 Meta = meta,
@@ -89,7 +89,7 @@ namespace Telvenor.Helper.ServiceDiscovery
             lifetime.ApplicationStopping.Register(() =>
             {
                 logger.LogInformation("Unregistering from Consul");
-                consulClient.Agent.ServiceDeregister(registration.ID).ConfigureAwait(true);
+                consulClient.Agent.ServiceDeregister(registration.ID).GetAwaiter().GetResult();
             });
             return app;
         }
@@ -118,7 +118,7 @@ namespace Telvenor.Helper.ServiceDiscovery
             {
                 ID = cconfig.ServiceId,
                 Name = cconfig.ServiceName,
-                Address = AppIp.Replace("http://", "").Replace("https://", "") ?? "",
+                Address = AppIp?.Replace("http://", "").Replace("https://", "") ?? "",
                 Port = uri.Port,
                 Tags = new[] { cconfig.ServiceName },
                 Meta = meta,
@@ -140,7 +140,7 @@ namespace Telvenor.Helper.ServiceDiscovery
             lifetime.ApplicationStopping.Register(() =>
             {
                 logger.LogInformation("Unregistering from Consul");
-                consulClient.Agent.ServiceDeregister(registration.ID).ConfigureAwait(true);
+                consulClient.Agent.ServiceDeregister(registration.ID).GetAwaiter().GetResult();
             });
             return app;
         }

@@ -15,6 +15,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
@@ -75,9 +76,12 @@ public class MiddlewareTests
             app.Run(context => context.Response.WriteAsync("tamam"));
         });
 
-        await client.PostAsync("/", new StringContent("{\"Ad\":\"govde\"}"));
-        var body = Assert.IsType<ScalarValue>(Assert.Single(toplayici.Olaylar).Properties["Body"]);
-        Assert.Equal("{\"Ad\":\"govde\"}", body.Value);
+        var request = new HttpRequestMessage(HttpMethod.Post, "/") { Content = new StringContent("{\"Ad\":\"govde\"}") };
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", "gizli");
+        await client.SendAsync(request);
+        var olay = Assert.Single(toplayici.Olaylar);
+        Assert.Equal("{\"Ad\":\"govde\"}", Assert.IsType<ScalarValue>(olay.Properties["Body"]).Value);
+        Assert.Equal("***", Assert.IsType<ScalarValue>(olay.Properties["Authorization"]).Value);
     }
     [Fact]
     public async Task RequestBodyLogWritesAFailingPostsBodyAndClaimsOnly()
@@ -137,6 +141,15 @@ public class MiddlewareTests
         onUcus.Headers.Add("Origin", "http://baska.example");
         onUcus.Headers.Add("Access-Control-Request-Method", "POST");
         Assert.Equal("*", (await client.SendAsync(onUcus)).Headers.GetValues("Access-Control-Allow-Origin").Single());
+    }
+
+    [Fact]
+    public void AddTelvenorBaseKeepsCamelCaseWhenAskedAndAddJwtNeedsAKey()
+    {
+        var ayarlar = Yardimci.Ayarlar();
+        var servisler = new ServiceCollection().AddTelvenorBase<Example.Models.OrnekDbContext>(ayarlar, "Deneme", "Telvenor.Model.General", "Deneme", setPropertyNamingPolicy: false);
+        Assert.Same(JsonNamingPolicy.CamelCase, servisler.BuildServiceProvider().GetRequiredService<IOptions<Microsoft.AspNetCore.Mvc.JsonOptions>>().Value.JsonSerializerOptions.PropertyNamingPolicy);
+        Assert.StartsWith("9:", Assert.Throws<Exception>(() => servisler.AddJWT(ayarlar)).Message);
     }
 
     [Fact]
@@ -303,6 +316,8 @@ public partial class ExampleServiceTests(OrnekServis servis) : IClassFixture<Orn
         Assert.Equal(HttpStatusCode.NotAcceptable, response.StatusCode);
         Assert.Equal(HelperHataKods.NoSqlUzerindeDBInfoBilgisi, (await response.Content.ReadFromJsonAsync<HttpTelvenorHata>())!.HataKod);
         Assert.Equal("Data Source=sqlserver.example;Initial Catalog=GalbeLor", await Yardimci.NoSql(servis.Mongo.Port).GetString("DbInfo:42"));
+        var ikinci = new HttpRequestMessage(HttpMethod.Get, "/api/v1/Urun") { Headers = { Authorization = request.Headers.Authorization } };
+        Assert.Equal(HttpStatusCode.NotAcceptable, (await client.SendAsync(ikinci)).StatusCode);
     }
 
     [Fact]

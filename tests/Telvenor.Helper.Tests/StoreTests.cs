@@ -73,6 +73,7 @@ public class NoSqlServiceTests : IDisposable
         Assert.Equal(HttpStatusCode.Unauthorized, await Durum("/api/Veri", Yardimci.Jwt(Yardimci.JwtKey, ("AuthToken", "bilinmeyen"))));
         Assert.Equal(HttpStatusCode.Unauthorized, await Durum("/api/Veri", null));
         Assert.Equal(HttpStatusCode.OK, await Durum("/api/PanoIzle", null));
+        Assert.Equal(HttpStatusCode.Unauthorized, await Durum("/api/Veri/SeansIzle1", null));
     }
 
     private async Task<IHost> TestHost(Action<IApplicationBuilder> pipeline)

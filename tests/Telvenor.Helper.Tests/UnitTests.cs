@@ -49,7 +49,7 @@ public class SecurityTests
         Assert.NotEqual("Gizli1", kullanici.Password);
         var kayitli = kullanici.Password;
         Assert.True(await kullanici.CheckPass("Gizli1"));
-        kullanici.Password = kayitli;
+        Assert.Equal(kayitli, kullanici.Password);
         Assert.False(await kullanici.CheckPass("Yanlis"));
 
         var sifreli = await "parola".CryptPassword();
@@ -131,8 +131,20 @@ public class OptionHelpersTests
     }
 }
 
+[Table("VwDeneme")]
+public class VwDeneme
+{
+    public string CreateAlterSql { get; set; } = "SELECT 1 AS Bir";
+}
+
 public class DbDiffTests
 {
+    [Fact]
+    public async Task AViewGetsItsOwnCreateOrAlterScript()
+    {
+        Assert.Equal("create or alter view VwDeneme as SELECT 1 AS Bir", await new DbDiffManager("").DbDiff(typeof(VwDeneme)));
+    }
+
     [Fact]
     public void GetTableReadsTheModelsOwnColumns()
     {

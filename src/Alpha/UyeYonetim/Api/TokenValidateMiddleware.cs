@@ -23,7 +23,7 @@ namespace Alpha.UyeYonetim.Api
             var except = "BandirmaMustahsilPano,SeansIzle,PanoIzle";
             var actions = except.Split(',');
             var currentAction = context.Request.Path.Value;
-            if (actions.Any(action => currentAction.Contains(action, StringComparison.OrdinalIgnoreCase)))
+            if (actions.Any(action => currentAction.Split('/').Contains(action, StringComparer.OrdinalIgnoreCase)))
             {
                 await _next(context);
             }
