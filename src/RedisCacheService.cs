@@ -28,16 +28,15 @@ namespace Telvenor.Helper
         /// <returns>Task olarak basarili ya da basarisiz</returns>
         public async Task<bool> Set<T>(string key, T value, int? exseconds) where T : class
         {
-            // Each call opens its own client and disposes it afterwards; no connection is shared
-            // between calls.
-            RedisDB _redisClient = new RedisDB();
+            // Each call opens its own client and disposes it afterwards, also when the call fails; no
+            // connection is shared between calls.
+            using RedisDB _redisClient = new RedisDB();
             // Host and port are read on every call; a missing or non-numeric port makes int.Parse
             // throw before anything is written.
             _redisClient.Host.AddWriteHost(_configuration["RedisConfig:Host"], int.Parse(_configuration["RedisConfig:Port"]));
             // The value is stored as JSON text, so it must be read back with Get<T> using a type
             // it deserializes into.
             await _redisClient.Set(key, JsonSerializer.Serialize(value), exseconds);
-            _redisClient.Dispose();
             // Returns true whenever no exception occurs; the result of the write is not checked.
             return true;
         }
@@ -51,12 +50,11 @@ namespace Telvenor.Helper
         /// <returns>Task olarak basarili ya da basarisiz</returns>
         public async Task<bool> SetString(string key, string value,int? exseconds)
         {
-            RedisDB _redisClient = new RedisDB();
+            using RedisDB _redisClient = new RedisDB();
             _redisClient.Host.AddWriteHost(_configuration["RedisConfig:Host"], int.Parse(_configuration["RedisConfig:Port"]));
             // Stores the string as given, with no JSON wrapping, so GetString reads it back
             // unchanged.
             await _redisClient.Set(key, value, exseconds);
-            _redisClient.Dispose();
             return true;
         }
 
@@ -69,10 +67,9 @@ namespace Telvenor.Helper
         /// <returns>Cache'deki değer veya null</returns>
         public async Task<T?> Get<T>(string key) where T : class
         {
-            RedisDB _redisClient = new RedisDB();
+            using RedisDB _redisClient = new RedisDB();
             _redisClient.Host.AddWriteHost(_configuration["RedisConfig:Host"], int.Parse(_configuration["RedisConfig:Port"]));
             var res = await _redisClient.Get<string>(key);
-            _redisClient.Dispose();
             // A missing key gives null; otherwise the stored text is parsed as JSON of type T.
             if (res != null)
                 return JsonSerializer.Deserialize<T>(res.ToString());
@@ -87,10 +84,9 @@ namespace Telvenor.Helper
         /// <returns>Redis key bilgisi</returns>
         public async Task<string?> GetString(string key)
         {
-            RedisDB _redisClient = new RedisDB();
+            using RedisDB _redisClient = new RedisDB();
             _redisClient.Host.AddWriteHost(_configuration["RedisConfig:Host"], int.Parse(_configuration["RedisConfig:Port"]));
             var result = await _redisClient.Get<string>(key);
-            _redisClient.Dispose();
             return result;
         }
 
@@ -101,12 +97,11 @@ namespace Telvenor.Helper
         /// <returns>İşlem başarılı mı</returns>
         public bool KeyDelete(string key)
         {
-            RedisDB _redisClient = new RedisDB();
+            using RedisDB _redisClient = new RedisDB();
             _redisClient.Host.AddWriteHost(_configuration["RedisConfig:Host"], int.Parse(_configuration["RedisConfig:Port"]));
-            // The delete is not awaited, so the client is disposed right after it is issued and
-            // true is returned regardless of whether the key existed.
-            _redisClient.Del(key);
-            _redisClient.Dispose();
+            // The delete is waited for before the client is disposed; true is returned whether or
+            // not the key existed.
+            _redisClient.Del(key).GetAwaiter().GetResult();
             return true;
         }
     }

@@ -145,23 +145,25 @@ namespace Telvenor.Helper.DbDiff
         /// <summary>
         /// Returns a full CREATE TABLE script when the table is absent, otherwise one ALTER TABLE
         /// ADD line per column whose name is missing in the database, or an empty string when
-        /// nothing differs.
+        /// nothing differs. A "Vw" model gives its create or alter view script.
         /// </summary>
         public async Task<string> DbDiff(Type table)
         {
             var item = GetTable(table);
+            if (item.TableName.StartsWith("Vw"))
+                return string.IsNullOrEmpty(item.Sql) ? "" : "create or alter view " + item.TableName + " as " + item.Sql;
 
-            // Looks only at sys.tables by name, so a view or a table in another schema with this
-            // name is not found.
+            // Looks only at sys.tables by name, so a table in another schema with this name is not
+            // found.
             var dbtables = await dbContext.QueryAsync<TelvenorTable>("SELECT name TableName FROM sys.Tables where name=@tableName", new { tableName = item.TableName });
             if (!dbtables.Any())
             {
                 // One unique constraint per column marked IsUnique, named UK_{table}_{column},
                 // appended to the create script.
                 var uniqColumnList = string.Join("", item.Columns.Where(w => w.Unique).Select(s => $"ALTER TABLE [dbo].[{item.TableName}] ADD  CONSTRAINT [UK_{item.TableName}_{s.Name}] UNIQUE NONCLUSTERED \n(\n	[{s.Name}] ASC\n)WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, SORT_IN_TEMPDB = OFF, IGNORE_DUP_KEY = OFF, ONLINE = OFF, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = OFF) ON [PRIMARY]\n"));
-                // The constraint name uses the referenced table, so two columns pointing to the
-                // same table in one model produce the same FK name.
-                var foreginKeyColumnList = string.Join("", item.Columns.Where(w => !string.IsNullOrEmpty(w.ForeignKey)).Select(s => $"ALTER TABLE [dbo].[{item.TableName}]  WITH CHECK ADD  CONSTRAINT [FK_{item.TableName}_{s.ForeignKey}] FOREIGN KEY([{s.Name}])\nREFERENCES [dbo].[{s.ForeignKey}] ([Id])\n\nALTER TABLE [dbo].[{item.TableName}] CHECK CONSTRAINT [FK_{item.TableName}_{s.ForeignKey}]\n"));
+                // The constraint name uses the referenced table and the column, so two columns
+                // pointing to the same table get names of their own.
+                var foreginKeyColumnList = string.Join("", item.Columns.Where(w => !string.IsNullOrEmpty(w.ForeignKey)).Select(s => $"ALTER TABLE [dbo].[{item.TableName}]  WITH CHECK ADD  CONSTRAINT [FK_{item.TableName}_{s.ForeignKey}_{s.Name}] FOREIGN KEY([{s.Name}])\nREFERENCES [dbo].[{s.ForeignKey}] ([Id])\n\nALTER TABLE [dbo].[{item.TableName}] CHECK CONSTRAINT [FK_{item.TableName}_{s.ForeignKey}_{s.Name}]\n"));
 
 
                 // The ModelCoreBase audit columns (or the ModelBase Id) come first, then the
@@ -216,7 +218,7 @@ ALTER TABLE [dbo].[{item.TableName}] ADD  CONSTRAINT [DF_{item.TableName}_Onayla
             var dbtable = await GetDbTable(item.TableName);
             // Compares names only; a column whose type, length or nullability changed yields no
             // statement. Added columns are always nullable because no NOT NULL is written.
-            var sql = string.Join("",item.Columns.Where(w => dbtable != null && dbtable.Columns.All(a => w.Name != a.Name)).Select(s => $"ALTER TABLE {item.TableName} ADD {s.Name} {LocalToSqlProp(s.PropType, s.StringLength)}\n"));
+            var sql = string.Join("",item.Columns.Where(w => dbtable != null && dbtable.Columns.All(a => w.Name != a.Name)).Select(s => $"ALTER TABLE [{item.TableName}] ADD [{s.Name}] {LocalToSqlProp(s.PropType, s.StringLength)}\n"));
             return sql;
         }
         public async Task<string> DbUpdate(Type table)

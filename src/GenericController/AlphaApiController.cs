@@ -157,7 +157,8 @@ namespace Telvenor.Helper.GenericController
             }
             else if (UseLangFilter)
             {
-                generalFilter.Filters.Add("LangId",
+                generalFilter.Filters ??= new();
+                generalFilter.Filters["LangId"] =
                     new List<FilterObject>()
                     {
                         new FilterObject
@@ -166,7 +167,7 @@ namespace Telvenor.Helper.GenericController
                             Operator = "and",
                             Value = LangId
                         }
-                    });
+                    };
                 rr.TotalRecords = (int) await dbcontext.RowCountAsync<T>(new GeneralFilter
                 {
                     Filters = generalFilter.Filters,

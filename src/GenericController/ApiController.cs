@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using System.IdentityModel.Tokens.Jwt;
 
@@ -14,7 +15,7 @@ namespace Telvenor.Helper.GenericController
     public class ApiController : Controller
     {
         protected TSqlContext dbcontext;
-        public INoSqlService NoSqlService { get; }
+        public INoSqlService NoSqlService { get; private set; }
         public IHostEnvironment _environment { get; }
         private readonly bool isContructedDbContext = false;
         protected readonly IConfiguration configuration;
@@ -52,6 +53,8 @@ namespace Telvenor.Helper.GenericController
         public override async Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next)
         {
             var isTesting = _environment != null && _environment.IsEnvironment("Testing");
+            // A controller built without the store takes it from the request's services.
+            NoSqlService ??= context.HttpContext.RequestServices.GetRequiredService<INoSqlService>();
             string token = context.HttpContext.Request.Headers["Authorization"].ToString();
             if (Request.Headers.TryGetValue("LangId", out var lang) && long.TryParse(lang, out var langId))
             {
@@ -104,13 +107,14 @@ namespace Telvenor.Helper.GenericController
                 var key = $"DbInfo:{tokenInfo.IsletmeKodu}";
                 string conSuf = string.Empty;
                 conSuf = await NoSqlService.GetString(key);
-                if (string.IsNullOrEmpty(conSuf))
+                // The template stored for a missing entry counts as missing until it is filled in.
+                var sablon = "Data Source=sqlserver.example;Initial Catalog=GalbeLor";
+                if (string.IsNullOrEmpty(conSuf) || conSuf == sablon)
                 {
-                    await NoSqlService.SetString(key, "Data Source=sqlserver.example;Initial Catalog=GalbeLor", null);
+                    await NoSqlService.SetString(key, sablon, null);
                     throw new TelvenorException<HelperHataKods>(3008);
                 }
-                var connectionString=conSuf+(configuration["Telvenor.Data:DbSecurity"] ??
-                                 ";User ID=sa;Password=<db-password>;TrustServerCertificate=true");
+                var connectionString=conSuf+configuration["Telvenor.Data:DbSecurity"];
                 var dataTip = Enum.Parse<ConnectionType>(configuration["Telvenor.Data:DataTip"] ?? ConnectionType.MicrosoftSqlServer.ToString());
                 dbcontext = new TSqlContext(connectionString, dataTip);
             }

@@ -53,9 +53,13 @@ public class DbDiffBaseController : ApiController
         foreach (TelvenorTable item in localtables.Where(w => w.TableName.StartsWith("Tbl") && dbtables.All(a => a.TableName != w.TableName)))
         {
             IEnumerable<string> alanlar = item.Columns.Select(s =>
-                $"{s.Name}           {DbDiffManager.LocalToSqlProp(s.PropType, s.StringLength)}          {(s.Required ? "NOT NULL" : "")} {(s.Key ? "IDENTITY(1,1) NOT NULL PRIMARY KEY" : "")}\n");
+                $"[{s.Name}]           {DbDiffManager.LocalToSqlProp(s.PropType, s.StringLength)}          {(s.Required ? "NOT NULL" : "")} {(s.Key ? "IDENTITY(1,1) NOT NULL PRIMARY KEY" : "")}\n");
 
-            var sql = $"CREATE TABLE {item.TableName} ( {string.Join(",", alanlar)} )\n    \n";
+            // A ModelBase gets its Id and a ModelCoreBase its audit columns too, as in DbDiffManager's script.
+            string taban = item.IsModelBase || item.IsModelCoreBase ? "[Id] bigint IDENTITY(1,1) NOT NULL PRIMARY KEY,\n" : "";
+            if (item.IsModelCoreBase)
+                taban += "[Silindi] bit NOT NULL DEFAULT 0,\n[Revizyon] bigint NOT NULL DEFAULT 0,\n[OlusturmaTarih] datetime2 NOT NULL DEFAULT getdate(),\n[DegisiklikTarih] datetime2 NULL,\n[OlusturanId] bigint NOT NULL DEFAULT -1,\n[DegistirenId] bigint NULL,\n[Guid] uniqueidentifier NOT NULL DEFAULT newid(),\n[Aktif] bit NOT NULL DEFAULT 0,\n[Onaylandi] bit NOT NULL DEFAULT 0,\n";
+            var sql = $"CREATE TABLE {item.TableName} ( {taban}{string.Join(",", alanlar)} )\n    \n";
             item.Sql = sql;
         }
 
@@ -63,7 +67,7 @@ public class DbDiffBaseController : ApiController
         {
             TelvenorTable? dbtable = dbtables.FirstOrDefault(f => f.TableName == item.TableName);
             string sql = string.Join("", item.Columns.Where(w => dbtable != null && dbtable.Columns.All(a => w.Name != a.Name)).Select(s =>
-                $"ALTER TABLE {item.TableName} ADD {s.Name} {DbDiffManager.LocalToSqlProp(s.PropType, s.StringLength)}\n"));
+                $"ALTER TABLE [{item.TableName}] ADD [{s.Name}] {DbDiffManager.LocalToSqlProp(s.PropType, s.StringLength)}\n"));
             if (!string.IsNullOrEmpty(sql))
                 item.Sql = sql;
         }
@@ -85,6 +89,8 @@ public class DbDiffBaseController : ApiController
 
         TSqlContext connection = new(con + _configuration["Telvenor.Data:DbSecurity"], ConnectionType.MsSql);
 
+        // Only the scripts that GetDiffSql lists for this isletme now are run.
+        var farklar = ((await GetDiffSql(isletmeId) as OkObjectResult)?.Value as h<List<TelvenorTable>>)?.Data.Select(s => s.Sql).ToList() ?? new();
         List<string> result = new();
         foreach (var item in body)
         {
@@ -93,6 +99,10 @@ public class DbDiffBaseController : ApiController
                 if (item.ToLower().Contains("delete")|| item.ToLower().Contains("drop"))
                 {
                     result.Add("Sorgular Delete veya Drop İçeremez");
+                }
+                else if (!farklar.Contains(item))
+                {
+                    result.Add("Sorgu GetDiffSql farkları arasında yok");
                 }
                 else
                 {

@@ -38,24 +38,32 @@ public class DatabaseOperationServices : BackgroundService
         while (DataBaseOperationCache.WaitingMessages.Count > 0)
         {
             var message = DataBaseOperationCache.GetNextDatabaseMessage();
+            // A failing message is written out and the queue goes on with the next one.
             if (message != null)
             {
-                if (message.Islem == DatabaseMessageType.Insert)
+                try
                 {
-                    var id = await tsqlContext.AddAsync(message.ObjectEntity, false);
-                    message.ObjectEntity.Id = id;
+                    if (message.Islem == DatabaseMessageType.Insert)
+                    {
+                        var id = await tsqlContext.AddAsync(message.ObjectEntity, false);
+                        message.ObjectEntity.Id = id;
+                    }
+                    else if (message.Islem == DatabaseMessageType.Update)
+                    {
+                        await tsqlContext.UpdateAsync(message.ObjectEntity);
+                    }
+                    else if (message.Islem == DatabaseMessageType.Delete)
+                    {
+                        await tsqlContext.RemoveAsync(message.ObjectEntity);
+                    }
+                    else if (message.Islem == DatabaseMessageType.TSql)
+                    {
+                        await tsqlContext.ExecuteAsync(message.TSqlCommand, message.ObjectEntity);
+                    }
                 }
-                else if (message.Islem == DatabaseMessageType.Update)
+                catch (Exception ex)
                 {
-                    await tsqlContext.UpdateAsync(message.ObjectEntity);
-                }
-                else if (message.Islem == DatabaseMessageType.Delete)
-                {
-                    await tsqlContext.RemoveAsync(message.ObjectEntity);
-                }
-                else if (message.Islem == DatabaseMessageType.TSql)
-                {
-                    await tsqlContext.ExecuteAsync(message.TSqlCommand, message.ObjectEntity);
+                    Console.WriteLine($"{message.Islem} işlemi yapılamadı: {ex.Message}");
                 }
             }
         }

@@ -47,12 +47,13 @@ namespace Telvenor.Helper.Services.Localization
                 List<LocalizedData> records = JsonSerializer.Deserialize<List<LocalizedData>>(json);
                 // A repeated Code in one file throws here, and then the whole file is skipped.
                 records.ForEach(x => codeValue.Add(x.Code, x.Value));
-                // The culture is only registered after the whole file parses; any failure leaves
-                // that language out with no message.
+                // The culture is only registered after the whole file parses; a failure leaves
+                // that language out and is written out.
                 LanguageDataSet.Add(culture, codeValue);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine($"{culture} Okunamadı: {ex.Message}");
             }
         }
 
