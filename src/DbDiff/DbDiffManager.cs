@@ -53,8 +53,8 @@ namespace Telvenor.Helper.DbDiff
             {
               
                 // Every model must carry a TableAttribute; a type without one stops the diff with
-                // error 3007.
-                throw new TelvenorException<HelperHataKods>(3007);
+                // TableAttributeYok.
+                throw new TelvenorException<HelperHataKods>(HelperHataKods.TableAttributeYok);
             }
             var databaseTableName = (attrs.First() as TableAttribute)?.Name;
             

@@ -112,7 +112,7 @@ namespace Telvenor.Helper.GenericController
                 if (string.IsNullOrEmpty(conSuf) || conSuf == sablon)
                 {
                     await NoSqlService.SetString(key, sablon, null);
-                    throw new TelvenorException<HelperHataKods>(3008);
+                    throw new TelvenorException<HelperHataKods>(HelperHataKods.NoSqlUzerindeDBInfoBilgisi);
                 }
                 var connectionString=conSuf+configuration["Telvenor.Data:DbSecurity"];
                 var dataTip = Enum.Parse<ConnectionType>(configuration["Telvenor.Data:DataTip"] ?? ConnectionType.MicrosoftSqlServer.ToString());
