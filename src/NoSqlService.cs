@@ -88,17 +88,16 @@ public class NoSqlService : INoSqlService
     {
         IMongoCollection<SetObjectDto<T>> _collection = GetMongoSetObjectCollection<T>(collection);
         var result = await _collection.Find(x => x.TelvenorKey == key).FirstOrDefaultAsync();
-        if (result == null) return null as T;
+        if (result == null) return null;
 
         if (result.ExDate != null && result.ExDate.Value.ToUniversalTime() < DateTime.Now.ToUniversalTime())
         {
             await KeyDelete(key, collection);
-            return null as T;
+            return null;
         }
         else
         {
-            var K = JsonSerializer.Deserialize<T>(result.TelvenorValue);
-            return K;
+            return JsonSerializer.Deserialize<T>(result.TelvenorValue);
         }
     }
 

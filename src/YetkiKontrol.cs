@@ -47,8 +47,6 @@ public class YetkiRequirementFilter : IAuthorizationFilter
             var handler = new JwtSecurityTokenHandler();
             var tokenHandler = handler.ReadJwtToken(authToken.Split(' ').Last());
 
-            ParsedTokenDto tokenDto = null;
-
             var iatJti = tokenHandler.Payload.TryGetValue("AuthToken", out var authTokenClaim);
             var tokenKey = authToken.Replace("Bearer ", "Token:");
             if (iatJti)
@@ -56,7 +54,7 @@ public class YetkiRequirementFilter : IAuthorizationFilter
                 tokenKey = $"AuthToken:{authTokenClaim}";
             }
 
-            tokenDto = _noSqlService.Get<ParsedTokenDto>(key: tokenKey).Result;
+            var tokenDto = _noSqlService.Get<ParsedTokenDto>(key: tokenKey).Result;
 
             if (tokenDto == null)
             {
@@ -98,8 +96,8 @@ public class YetkiRequirementFilter : IAuthorizationFilter
             var identity = new TokenInfo()
             {
                 UserId = tokenDto.UserId,
-                IsletmeKodu = tokenDto.IsletmeId!,
-                FirmaKodu = tokenDto.FirmaId!,
+                IsletmeKodu = tokenDto.IsletmeId,
+                FirmaKodu = tokenDto.FirmaId,
                 SubeKodu = tokenDto.SubeId,
                 Yil = tokenDto.Yil,
                 Source = tokenDto.Source,

@@ -199,10 +199,9 @@ namespace Telvenor.Helper.Configurations
             // Fixed health-check path, served on every environment.
             app.UseHealthChecks("/api/v1/consulcheck");
 
-            var val = false;
             // Requires Production and ConsulConfig:Active parsing to true; a missing key fails
             // TryParse and skips Consul.
-            if (env.IsProduction() && bool.TryParse(configuration["ConsulConfig:Active"], out val) && val) app.UseConsul(configuration);
+            if (env.IsProduction() && bool.TryParse(configuration["ConsulConfig:Active"], out var val) && val) app.UseConsul(configuration);
 
             app.UseSwagger();
             app.UseSwaggerUI(c =>

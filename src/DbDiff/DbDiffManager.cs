@@ -271,7 +271,7 @@ ALTER TABLE [dbo].[{item.TableName}] ADD  CONSTRAINT [DF_{item.TableName}_Onayla
                 catch (Exception ex)
                 {
 
-                    result.Add(( table.FullName + " - Hata - " + ex.Message));
+                    result.Add(table.FullName + " - Hata - " + ex.Message);
                 }
             }
             return result;

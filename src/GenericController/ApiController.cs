@@ -77,7 +77,7 @@ namespace Telvenor.Helper.GenericController
                     if (tokenValue.Payload.TryGetValue("FirmaId", out var firmaId)) parsedToken.FirmaId = long.Parse(firmaId.ToString());
                     if (tokenValue.Payload.TryGetValue("SubeId", out var subeId)) parsedToken.SubeId = long.Parse(subeId.ToString());
                     if (tokenValue.Payload.TryGetValue("Yil", out var yil)) parsedToken.Yil = int.Parse(yil.ToString());
-                    if (tokenValue.Payload.TryGetValue("Source", out var Source)) parsedToken.Source = (Source.ToString());
+                    if (tokenValue.Payload.TryGetValue("Source", out var Source)) parsedToken.Source = Source.ToString();
                     if (tokenValue.Payload.TryGetValue("KullaniciTipId", out var kullaniciTipIdStr)) parsedToken.KullaniciTipId = kullaniciTipIdStr.ToString();
                     if (tokenValue.Payload.TryGetValue("IsAdmin", out var isAdminStr)) parsedToken.IsAdmin = isAdminStr.ToString();
                     if (tokenValue.Payload.TryGetValue("IsSuperAdmin", out var isSuperAdminStr)) parsedToken.IsSuperAdmin = isSuperAdminStr.ToString();
@@ -105,8 +105,7 @@ namespace Telvenor.Helper.GenericController
             if (!isContructedDbContext && !isTesting)
             {
                 var key = $"DbInfo:{tokenInfo.IsletmeKodu}";
-                string conSuf = string.Empty;
-                conSuf = await NoSqlService.GetString(key);
+                var conSuf = await NoSqlService.GetString(key);
                 // The template stored for a missing entry counts as missing until it is filled in.
                 var sablon = "Data Source=sqlserver.example;Initial Catalog=GalbeLor";
                 if (string.IsNullOrEmpty(conSuf) || conSuf == sablon)

@@ -41,7 +41,7 @@ namespace Telvenor.Helper.Services.Localization
         {
             try
             {
-                Dictionary<int, string> codeValue = new Dictionary<int, string>() { };
+                Dictionary<int, string> codeValue = new Dictionary<int, string>();
                 string filePath = Path.Combine("Localization", culture + ".json");
                 string json = File.ReadAllText(filePath);
                 List<LocalizedData> records = JsonSerializer.Deserialize<List<LocalizedData>>(json);
