@@ -45,11 +45,11 @@ public class YetkiRequirementFilter : IAuthorizationFilter
         else
         {
             var handler = new JwtSecurityTokenHandler();
-            var tokenHandler = handler.ReadJwtToken(authToken.Split(' ').Last());
+            var tokenValue = handler.ReadJwtToken(authToken.Split(' ').Last());
 
-            var iatJti = tokenHandler.Payload.TryGetValue("AuthToken", out var authTokenClaim);
+            var parseAuthToken = tokenValue.Payload.TryGetValue("AuthToken", out var authTokenClaim);
             var tokenKey = authToken.Replace("Bearer ", "Token:");
-            if (iatJti)
+            if (parseAuthToken)
             {
                 tokenKey = $"AuthToken:{authTokenClaim}";
             }
@@ -60,34 +60,34 @@ public class YetkiRequirementFilter : IAuthorizationFilter
             {
                 tokenDto = new ParsedTokenDto();
 
-                if (tokenHandler.Payload.TryGetValue("UserId", out var userId))
+                if (tokenValue.Payload.TryGetValue("UserId", out var userId))
                     tokenDto.UserId = long.Parse(userId.ToString());
 
-                if (tokenHandler.Payload.TryGetValue("IsletmeId", out var iletmeId))
-                    tokenDto.IsletmeId = long.Parse(iletmeId.ToString());
+                if (tokenValue.Payload.TryGetValue("IsletmeId", out var isletmeId))
+                    tokenDto.IsletmeId = long.Parse(isletmeId.ToString());
 
-                if (tokenHandler.Payload.TryGetValue("FirmaId", out var firmaId))
+                if (tokenValue.Payload.TryGetValue("FirmaId", out var firmaId))
                     tokenDto.FirmaId = long.Parse(firmaId.ToString());
 
-                if (tokenHandler.Payload.TryGetValue("SubeId", out var subeId))
+                if (tokenValue.Payload.TryGetValue("SubeId", out var subeId))
                     tokenDto.SubeId = long.Parse(subeId.ToString());
 
-                if (tokenHandler.Payload.TryGetValue("Yil", out var Yil))
+                if (tokenValue.Payload.TryGetValue("Yil", out var Yil))
                     tokenDto.Yil = int.Parse(Yil.ToString());
 
-                if (tokenHandler.Payload.TryGetValue("Source", out var Source))
+                if (tokenValue.Payload.TryGetValue("Source", out var Source))
                     tokenDto.Source = Source.ToString();
 
-                if (tokenHandler.Payload.TryGetValue("KullaniciTipId", out var KullaniciTipId))
+                if (tokenValue.Payload.TryGetValue("KullaniciTipId", out var KullaniciTipId))
                     tokenDto.KullaniciTipId = KullaniciTipId.ToString();
 
-                if (tokenHandler.Payload.TryGetValue("IsAdmin", out var IsAdmin))
+                if (tokenValue.Payload.TryGetValue("IsAdmin", out var IsAdmin))
                     tokenDto.IsAdmin = IsAdmin.ToString();
 
-                if (tokenHandler.Payload.TryGetValue("IsSuperAdmin", out var IsSuperAdmin))
+                if (tokenValue.Payload.TryGetValue("IsSuperAdmin", out var IsSuperAdmin))
                     tokenDto.IsSuperAdmin = IsSuperAdmin.ToString();
 
-                if (tokenHandler.Payload.TryGetValue("OlusturmaTarih", out var OlusturmaTarih) && DateTime.TryParse(OlusturmaTarih.ToString(),out var dateTime))
+                if (tokenValue.Payload.TryGetValue("OlusturmaTarih", out var OlusturmaTarih) && DateTime.TryParse(OlusturmaTarih.ToString(),out var dateTime))
                 {
                     tokenDto.OlusturmaTarih = dateTime;
                 }
@@ -114,10 +114,10 @@ public class YetkiRequirementFilter : IAuthorizationFilter
                 if (menu != null)
                 {
                     List<long?> kullaniciGrupIdler = new();
-                    var list1 = tsqlContext.Listele<VwGeneralGrupKullaniciInfo>(new
+                    var kullaniciGruplari = tsqlContext.Listele<VwGeneralGrupKullaniciInfo>(new
                     { KullaniciId = identity.UserId }).Result;
 
-                    foreach (var kullaniciGrupId in list1.Select(x => x.GrupId).ToList()) kullaniciGrupIdler.Add(kullaniciGrupId);
+                    foreach (var kullaniciGrupId in kullaniciGruplari.Select(x => x.GrupId).ToList()) kullaniciGrupIdler.Add(kullaniciGrupId);
                     var list = tsqlContext.Listele<NavigationYetki>(new
                     { NavigationId = menu.NavigationId }, identity, true).Result
                     .Where(x => kullaniciGrupIdler.Contains(x.KulGrupId) || x.KullaniciId == identity.UserId).

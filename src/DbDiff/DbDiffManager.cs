@@ -76,9 +76,9 @@ namespace Telvenor.Helper.DbDiff
 
                 // NotMapped properties produce no column; the ForeignKey name is read here so it
                 // can be stored on the column below.
-                var attrs1 = pinfo.GetCustomAttributes(typeof(NotMappedAttribute), false);  //notmapped ise devam;
+                var notMappedAttrs = pinfo.GetCustomAttributes(typeof(NotMappedAttribute), false);  //notmapped ise devam;
                 var foreignAttrs = pinfo.GetCustomAttributes(typeof(ForeignKeyAttribute), false);   //foreignkey attr varsa kolona ekle
-                if (!attrs1.Any())
+                if (!notMappedAttrs.Any())
                 {
                     var requiredAttrs = pinfo.GetCustomAttributes(typeof(RequiredAttribute), false);
                     var stringLengthAttr = pinfo.GetCustomAttributes(typeof(StringLengthAttribute), false);

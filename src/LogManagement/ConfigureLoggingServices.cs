@@ -12,9 +12,9 @@ namespace Telvenor.Helper.LogManagement
 
         public static IHostBuilder ConfigureLoggingGraylog(this IHostBuilder builder)
         {
-            builder.ConfigureLogging((context, a) =>
+            builder.ConfigureLogging((context, logging) =>
             {
-                a.ClearProviders().AddGelf(options =>
+                logging.ClearProviders().AddGelf(options =>
                 {
                     options.LogSource = Environment.MachineName;
 

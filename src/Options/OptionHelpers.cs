@@ -19,20 +19,20 @@ namespace Telvenor.Helper.Options
             string modul = await ModulName<TOptionCoreBase>();
             // Every record must carry the same module as TOptionCoreBase; one mismatch rejects the
             // whole collection before any object is built.
-            int gm= optionsmodels.Count(t => t.Modul != modul);
+            int farkliModulSayisi= optionsmodels.Count(t => t.Modul != modul);
 
-            if (gm > 0)
+            if (farkliModulSayisi > 0)
             {
                 throw new TelvenorException<HelperHataKods>(HelperHataKods.FarklıModullerdenSecim);
             }
 
-            Collection<TOptionCoreBase> coc = new Collection<TOptionCoreBase>();
+            Collection<TOptionCoreBase> optionCoreBases = new Collection<TOptionCoreBase>();
 
             // One option object is produced per distinct (IsletmeId, FirmaId, SubeId) triple, in
             // the order each triple first appears.
-            var ifsl = optionsmodels.GroupBy(t => new { t.IsletmeId, t.FirmaId, t.SubeId }).ToList();
+            var isletmeFirmaSubeList = optionsmodels.GroupBy(t => new { t.IsletmeId, t.FirmaId, t.SubeId }).ToList();
 
-            foreach (var item in ifsl.Select(s => s.Key))
+            foreach (var item in isletmeFirmaSubeList.Select(s => s.Key))
             {
                 var values = optionsmodels.Where(t => t.IsletmeId == item.IsletmeId && t.FirmaId == item.FirmaId && t.SubeId == item.SubeId);
                 TOptionCoreBase nOptionCoreBase = new TOptionCoreBase();
@@ -47,10 +47,10 @@ namespace Telvenor.Helper.Options
                     await nOptionCoreBase.SetOptionValue(itemval);
                 }
 
-                coc.Add(nOptionCoreBase);
+                optionCoreBases.Add(nOptionCoreBase);
             }
 
-            return coc;
+            return optionCoreBases;
         }
 
         public static async Task<Collection<OptionsModel>> ToOptionModel<TOptionCoreBase>(this TOptionCoreBase optionCoreBase) where TOptionCoreBase : OptionCoreBase
@@ -65,15 +65,15 @@ namespace Telvenor.Helper.Options
             {
                 var item = properties[i];
 
-                object[] pl = item.GetCustomAttributes(true);
+                object[] attributes = item.GetCustomAttributes(true);
 
-                for (int k = 0; k < pl.Length; k++)
+                for (int k = 0; k < attributes.Length; k++)
                 {
-                    var val = pl[k];
+                    var attribute = attributes[k];
 
-                    if (val is OctaOptionInfoAttribute vla)
+                    if (attribute is OctaOptionInfoAttribute optionInfo)
                     {
-                        coll.Add(await optionCoreBase.ToOptionsModel(item, vla));
+                        coll.Add(await optionCoreBase.ToOptionsModel(item, optionInfo));
                     }
                 }
             }
@@ -93,17 +93,17 @@ namespace Telvenor.Helper.Options
             {
                 var item = properties[i];
 
-                object[] pl = item.GetCustomAttributes(true);
+                object[] attributes = item.GetCustomAttributes(true);
 
-                for (int k = 0; k < pl.Length; k++)
+                for (int k = 0; k < attributes.Length; k++)
                 {
-                    var val = pl[k];
+                    var attribute = attributes[k];
 
-                    if (val is OctaOptionInfoAttribute vla)
+                    if (attribute is OctaOptionInfoAttribute optionInfo)
                     {
-                        if (vla.ParamId == paramId)
+                        if (optionInfo.ParamId == paramId)
                         {
-                            return await optionCoreBase.ToOptionsModel(item, vla);    
+                            return await optionCoreBase.ToOptionsModel(item, optionInfo);    
                         }
                         
                     }
@@ -125,15 +125,15 @@ namespace Telvenor.Helper.Options
                 // returns null rather than continuing the search.
                 if (item.Name == paramname)
                 {
-                    object[] pl = item.GetCustomAttributes(true);
+                    object[] attributes = item.GetCustomAttributes(true);
 
-                    for (int k = 0; k < pl.Length; k++)
+                    for (int k = 0; k < attributes.Length; k++)
                     {
-                        var val = pl[k];
+                        var attribute = attributes[k];
 
-                        if (val is OctaOptionInfoAttribute vla)
+                        if (attribute is OctaOptionInfoAttribute optionInfo)
                         {
-                            return await optionCoreBase.ToOptionsModel(item, vla);
+                            return await optionCoreBase.ToOptionsModel(item, optionInfo);
 
                         }
                     }
@@ -180,18 +180,18 @@ namespace Telvenor.Helper.Options
             {
                 var item = properties[i];
 
-                object[] pl = item.GetCustomAttributes(true);
+                object[] attributes = item.GetCustomAttributes(true);
 
-                for (int k = 0; k < pl.Length; k++)
+                for (int k = 0; k < attributes.Length; k++)
                 {
-                    var val = pl[k];
+                    var attribute = attributes[k];
 
-                    if (val is OctaOptionInfoAttribute vla)
+                    if (attribute is OctaOptionInfoAttribute optionInfo)
                     {
-                        if (vla.ParamId == paramId)
+                        if (optionInfo.ParamId == paramId)
                         {
                             item.SetValue(optionCoreBase, value.ValueToObject(item.PropertyType));
-                            return await optionCoreBase.ToOptionsModel(item, vla);
+                            return await optionCoreBase.ToOptionsModel(item, optionInfo);
                         }
                         
                     }
@@ -219,16 +219,16 @@ namespace Telvenor.Helper.Options
 
                 if (item.Name == paramname)
                 {
-                    object[] pl = item.GetCustomAttributes(true);
+                    object[] attributes = item.GetCustomAttributes(true);
 
-                    for (int k = 0; k < pl.Length; k++)
+                    for (int k = 0; k < attributes.Length; k++)
                     {
-                        var val = pl[k];
+                        var attribute = attributes[k];
 
-                        if (val is OctaOptionInfoAttribute vla)
+                        if (attribute is OctaOptionInfoAttribute optionInfo)
                         {
                             item.SetValue(optionCoreBase, value.ValueToObject(item.PropertyType));
-                            return await optionCoreBase.ToOptionsModel(item, vla);
+                            return await optionCoreBase.ToOptionsModel(item, optionInfo);
 
                         }
                     }
@@ -239,16 +239,16 @@ namespace Telvenor.Helper.Options
             return null;
         }
 
-        private static async Task<OptionsModel> ToOptionsModel<TOptionCoreBase>(this TOptionCoreBase optionCoreBase, PropertyInfo item, OctaOptionInfoAttribute vla) where TOptionCoreBase : OptionCoreBase
+        private static async Task<OptionsModel> ToOptionsModel<TOptionCoreBase>(this TOptionCoreBase optionCoreBase, PropertyInfo item, OctaOptionInfoAttribute optionInfo) where TOptionCoreBase : OptionCoreBase
         {
             OptionsModel rval = new OptionsModel();
             rval.IsletmeId = optionCoreBase.IsletmeId;
             rval.FirmaId = optionCoreBase.FirmaId;
             rval.SubeId = optionCoreBase.SubeId;
            
-            rval.ParamId = vla.ParamId;
+            rval.ParamId = optionInfo.ParamId;
             rval.Name = item.Name;
-            rval.GroupName = vla.GroupName;
+            rval.GroupName = optionInfo.GroupName;
             rval.Modul = await ModulName<TOptionCoreBase>(optionCoreBase);
 
             rval.Summary = item.GetSummary();
@@ -278,8 +278,8 @@ namespace Telvenor.Helper.Options
             // The module is the first two dot-separated segments of the type's full name, e.g.
             // "Telvenor.Stok.Options.X" gives "Telvenor.Stok"; a type with fewer than two segments
             // throws IndexOutOfRangeException.
-            string[] vl = typeof(TOptionCoreBase).FullName.Split(".");
-            string modul = vl[0] + "."+ vl[1];
+            string[] segments = typeof(TOptionCoreBase).FullName.Split(".");
+            string modul = segments[0] + "."+ segments[1];
             return modul;
         }
 

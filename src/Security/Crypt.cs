@@ -12,12 +12,12 @@ namespace Telvenor.Helper.Security
         public static async Task<string> CryptPassword(this string input, string _key)
         {
            
-            ServiceCollection SCollection = new ServiceCollection();
-            SCollection.AddDataProtection();
-            using ServiceProvider LockerKey = SCollection.BuildServiceProvider();
-            CryptService locker = ActivatorUtilities.CreateInstance<CryptService>(LockerKey);
+            ServiceCollection serviceCollection = new ServiceCollection();
+            serviceCollection.AddDataProtection();
+            using ServiceProvider serviceProvider = serviceCollection.BuildServiceProvider();
+            CryptService cryptService = ActivatorUtilities.CreateInstance<CryptService>(serviceProvider);
            
-            return await locker.Encrypt(input,_key);
+            return await cryptService.Encrypt(input,_key);
         }
 
         public static async Task<string> CryptPassword(this string input)
@@ -28,12 +28,12 @@ namespace Telvenor.Helper.Security
         public static async Task<string> DecryptPassword(this string input, string _key)
         {
            
-            ServiceCollection SCollection = new ServiceCollection();
-            SCollection.AddDataProtection();
-            using ServiceProvider LockerKey = SCollection.BuildServiceProvider();
-            CryptService locker = ActivatorUtilities.CreateInstance<CryptService>(LockerKey);
+            ServiceCollection serviceCollection = new ServiceCollection();
+            serviceCollection.AddDataProtection();
+            using ServiceProvider serviceProvider = serviceCollection.BuildServiceProvider();
+            CryptService cryptService = ActivatorUtilities.CreateInstance<CryptService>(serviceProvider);
 
-            return await locker.Decrypt(input, _key);
+            return await cryptService.Decrypt(input, _key);
         }
 
         public static async Task<string> DecryptPassword(this string input)
