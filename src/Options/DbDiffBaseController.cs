@@ -20,7 +20,6 @@ public class DbDiffBaseController : ApiController
     private static List<TelvenorTable> GetTables()
     {
         List<TelvenorTable> result = new();
-        DbDiffManager manager = new("", "Telvenor.Model.General");
         Type[] types = DbDiffManager.GetTypesInNamespace(Assembly.Load(FilterNameSpace), FilterNameSpace);
         foreach (Type type in types)
         {
